@@ -135,7 +135,7 @@ namespace Telvovio.Front.Plugin.Checks
                         sent++;
                         _log.Info($"[checks] check delivered: order={Path.GetFileNameWithoutExtension(path)}");
                     }
-                    else if (outcome == CheckPushOutcome.Rejected)
+                    else if (outcome == CheckPushOutcome.PayloadInvalid)
                     {
                         _spool.MarkDead(path);
                         _log.Warn($"[checks] check rejected by backend (dead-lettered): order={Path.GetFileNameWithoutExtension(path)}");
