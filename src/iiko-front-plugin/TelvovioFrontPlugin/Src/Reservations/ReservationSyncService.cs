@@ -147,7 +147,7 @@ namespace Telvovio.Front.Plugin.Reservations
                     _lastError = null;
                     _lastOkAt = DateTimeOffset.Now;
                     _lastReceived = received;
-                    if (resynced) _lastFullResyncAt = DateTimeOffset.Now;
+                    if (resynced || wantFullResync) _lastFullResyncAt = DateTimeOffset.Now;
                 }
 
                 if (received > 0)
