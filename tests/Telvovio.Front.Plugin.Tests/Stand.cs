@@ -37,7 +37,7 @@ namespace Telvovio.Front.Plugin.Tests
         public readonly InMemoryFront Front = InMemoryFront.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "front.json"));
         public readonly FrontLog Log = new FrontLog();
         public readonly string Url = "http://127.0.0.1:" + FreePort();
-        public readonly FrontPlugin Plugin;
+        public FrontPlugin Plugin;
 
         public Stand(params string[] settings)
         {
@@ -58,6 +58,14 @@ namespace Telvovio.Front.Plugin.Tests
             }
             UseSettings(values);
             Front.Install(Log);
+            Plugin = new FrontPlugin();
+        }
+
+        /// <summary>Unloads the plugin, lets the front go on without it, then loads it again with the same settings.</summary>
+        public void Reload(Action whileUnloaded)
+        {
+            Plugin.Dispose();
+            whileUnloaded();
             Plugin = new FrontPlugin();
         }
 
