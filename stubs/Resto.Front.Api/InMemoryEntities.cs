@@ -183,11 +183,12 @@ namespace Resto.Front.Api
             return stub;
         }
 
-        private void Change(IOrderStub order, Action<Order> change)
+        /// <summary>A change of one order; items and discounts need it open (status New).</summary>
+        private void Change(IOrderStub order, Action<Order> change, bool open = false)
         {
             Changes.Add(f =>
             {
-                var o = f.FindOrder(order.Id);
+                var o = open ? f.OpenOrder(order.Id) : f.FindOrder(order.Id);
                 change(o);
                 return o;
             });
@@ -225,13 +226,11 @@ namespace Resto.Front.Api
 
         public void AddOrderProductItem(decimal amount, IProduct product, IOrderStub order, IOrderGuestItem guest, string sizeName, OrderItemCourse course, string comment)
         {
-            Changes.Add(f =>
+            Change(order, o =>
             {
-                var o = f.OpenOrder(order.Id);
                 if (amount <= 0) throw new InvalidOperationException("an item needs a positive amount");
                 o.Items = InMemoryFront.Append(o.Items, new ProductItem { Id = Guid.NewGuid(), Product = product, Amount = amount, Price = product.Price });
-                return o;
-            });
+            }, open: true);
         }
 
         public void AddDiscount(IDiscountType discountType, IOrderStub order) => AddDiscount(discountType, false, null, order);
@@ -250,13 +249,11 @@ namespace Resto.Front.Api
 
         public void DeleteDiscount(IDiscountItem discount, IOrderStub order)
         {
-            Changes.Add(f =>
+            Change(order, o =>
             {
-                var o = f.OpenOrder(order.Id);
                 if (!o.AppliedDiscounts.Any(d => d.Discount == discount)) throw new InvalidOperationException($"the discount is not on order {o.Number}");
                 o.AppliedDiscounts = o.AppliedDiscounts.Where(d => d.Discount != discount).ToArray();
-                return o;
-            });
+            }, open: true);
         }
     }
 
