@@ -24,6 +24,10 @@ namespace Telvovio.Front.Plugin.Tests
                 Assert.Equal(id, (string)stand.Get("/reserves").Single()["orderId"]);
                 Assert.Equal(Stand.SeededReserve, (string)stand.Get("/orders").Single()["reserveId"]);
                 Assert.Equal(900m, (decimal)stand.Get("/order/state?orderId=" + id)["fullSum"]);
+
+                // No token: a browser page's request (it carries an Origin header) changes nothing.
+                Assert.Equal(403, Http.Send(stand.Url + "/reserve", HttpMethod.Post, new { tableNumber = 2 }, origin: "http://page.example").status);
+                Assert.Single(stand.Get("/reserves"));
             }
         }
 
@@ -39,7 +43,9 @@ namespace Telvovio.Front.Plugin.Tests
                 Assert.Equal(200, status("/health", HttpMethod.Get, null, "s3cret"));
                 Assert.Equal(404, status("/nowhere", HttpMethod.Get, null, "s3cret"));
                 Assert.Equal(400, status("/order/state?orderId=" + Guid.NewGuid(), HttpMethod.Get, null, "s3cret"));
-                Assert.Equal(500, status("/order/open", HttpMethod.Post, "{not json", "s3cret"));
+                Assert.Equal(400, status("/order/open", HttpMethod.Post, "{not json", "s3cret"));
+                string id = (string)Http.Send(stand.Url + "/order/open", HttpMethod.Post, new { reserveId = Stand.SeededReserve }, automationToken: "s3cret").body["id"];
+                Assert.Equal(500, status("/order/pay", HttpMethod.Post, new { orderId = id, paymentKind = "Bitcoin" }, "s3cret"));
             }
         }
 

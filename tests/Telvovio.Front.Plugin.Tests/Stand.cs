@@ -173,13 +173,14 @@ namespace Telvovio.Front.Plugin.Tests
     {
         private static readonly HttpClient Client = new HttpClient();
 
-        public static (int status, JToken body) Send(string url, HttpMethod method, object body = null, string posToken = null, string automationToken = null)
+        public static (int status, JToken body) Send(string url, HttpMethod method, object body = null, string posToken = null, string automationToken = null, string origin = null)
         {
             using (var msg = new HttpRequestMessage(method, url))
             {
                 if (body != null) msg.Content = new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
                 if (posToken != null) msg.Headers.Add("X-Pos-Token", posToken);
                 if (automationToken != null) msg.Headers.Add("X-Automation-Token", automationToken);
+                if (origin != null) msg.Headers.Add("Origin", origin);
                 using (var resp = Client.SendAsync(msg).GetAwaiter().GetResult())
                 {
                     string text = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();

@@ -24,6 +24,7 @@ namespace Telvovio.Front.Plugin.Automation
     /// SAFETY:
     ///  * loopback-only HTTP listener;
     ///  * nothing runs on its own — only on explicit HTTP requests;
+    ///  * without a token, requests from a browser page (they carry an Origin header) are refused;
     ///  * the listen prefix's host must be loopback or is forced to 127.0.0.1.
     /// Endpoints/semantics are documented next to <see cref="CjmDriver"/>.
     /// </summary>
@@ -128,6 +129,11 @@ namespace Telvovio.Front.Plugin.Automation
                         return;
                     }
                 }
+                else if (req.Headers.ContainsKey("origin"))
+                {
+                    WriteJson(stream, 403, "Forbidden", new { error = "requests from a browser page (Origin header) are refused without automation.token" });
+                    return;
+                }
 
                 try
                 {
@@ -217,7 +223,9 @@ namespace Telvovio.Front.Plugin.Automation
             {
                 return new T();
             }
-            var obj = JsonConvert.DeserializeObject<T>(req.Body);
+            T obj;
+            try { obj = JsonConvert.DeserializeObject<T>(req.Body); }
+            catch (JsonException ex) { throw new InvalidOperationException("bad JSON body: " + ex.Message, ex); }
             return obj ?? new T();
         }
 

@@ -206,6 +206,7 @@ namespace Telvovio.Front.Plugin.Automation
                 var creds = Credentials();
                 var order = GetOrder(req.OrderId);
                 var printStatus = PrintItemsBestEffort(order, creds);
+                order = GetOrder(req.OrderId); // printing changed the order: bill the current one
                 try
                 {
                     var tapeText = Ops.BillOrder(order, req.TapeWidth ?? 80, creds);
@@ -228,9 +229,11 @@ namespace Telvovio.Front.Plugin.Automation
                 var paymentType = ResolvePaymentType(req.PaymentTypeId, req.PaymentKind);
                 var sum = order.ResultSum;
                 var printStatus = PrintItemsBestEffort(order, creds);
+                order = GetOrder(req.OrderId); // printing changed the order: pay the current one
                 try
                 {
                     Ops.AddPaymentItem(sum, null, paymentType, order, creds, null, null);
+                    order = GetOrder(req.OrderId); // so did the payment item: close the current one
                     var cheque = new ChequeAdditionalInfo(false, null, null, null, null, false);
                     Ops.PayOrder(order, true, creds, cheque);
                     _log.Info($"[automation] paid + closed order {order.Number} ({sum:0.00}₽ via {paymentType.Name})");
