@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Telvovio.Front.Plugin.Reservations;
 using Newtonsoft.Json;
 
-// Request DTOs for the localhost discovery API (the scriptable-surface layer).
+// Request DTOs for the loopback automation API (AutomationServer).
 // Plain public properties only.
 
 namespace Telvovio.Front.Plugin.Automation
