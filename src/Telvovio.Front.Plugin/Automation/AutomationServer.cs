@@ -194,11 +194,11 @@ namespace Telvovio.Front.Plugin.Automation
                     return _driver.RunCjm(Body<RunCjmRequest>(req));
                 // --- check push ----------------------------------------------------------
                 case "GET /checks/status":
-                    return _checkPush == null ? Disabled() : (object)_checkPush.Status();
+                    return _checkPush == null ? CheckPushDisabled() : (object)_checkPush.Status();
                 case "POST /checks/sweep":
-                    return _checkPush == null ? Disabled() : (object)_checkPush.Sweep();
+                    return _checkPush == null ? CheckPushDisabled() : (object)_checkPush.Sweep();
                 case "POST /checks/flush":
-                    return _checkPush == null ? Disabled() : (object)_checkPush.Flush();
+                    return _checkPush == null ? CheckPushDisabled() : (object)_checkPush.Flush();
                 // --- reservation mirror --------------------------------------------------
                 case "GET /reservations":
                     return _mirror == null ? MirrorDisabled() : (object)_mirror.All();
@@ -229,7 +229,7 @@ namespace Telvovio.Front.Plugin.Automation
             return obj ?? new T();
         }
 
-        private static object Disabled()
+        private static object CheckPushDisabled()
         {
             return new { error = "check push is not running (checkPush.enabled + backendBaseUrl + posToken required)" };
         }

@@ -80,7 +80,7 @@ namespace Telvovio.Front.Plugin.Backend
         {
             try
             {
-                return System.Threading.Tasks.Task.Run(() => SendAsync(request)).GetAwaiter().GetResult();
+                return System.Threading.Tasks.Task.Run(() => ResolveDiscountAsync(request)).GetAwaiter().GetResult();
             }
             catch (Exception e)
             {
@@ -282,7 +282,7 @@ namespace Telvovio.Front.Plugin.Backend
             }
         }
 
-        private async System.Threading.Tasks.Task<ResolveDiscountResponse> SendAsync(ResolveDiscountRequest request)
+        private async System.Threading.Tasks.Task<ResolveDiscountResponse> ResolveDiscountAsync(ResolveDiscountRequest request)
         {
             string json = JsonConvert.SerializeObject(request);
             using (var msg = new HttpRequestMessage(HttpMethod.Post, _baseUrl + ResolvePath))

@@ -62,8 +62,8 @@ namespace Telvovio.Front.Plugin.Logging
                 var projectId = uri.AbsolutePath.Trim('/');
                 if (key.Length == 0 || projectId.Length == 0)
                     throw new FormatException("DSN must look like https://<key>@host/<projectId>");
-                var port = uri.IsDefaultPort ? uri.Host : uri.Host + ":" + uri.Port;
-                return new GlitchTipReporter(uri.Scheme + "://" + port + "/api/" + projectId + "/store/",
+                var authority = uri.IsDefaultPort ? uri.Host : uri.Host + ":" + uri.Port;
+                return new GlitchTipReporter(uri.Scheme + "://" + authority + "/api/" + projectId + "/store/",
                                              key, environment, hostLog, tags);
             }
             catch (Exception e)
