@@ -194,18 +194,18 @@ namespace Telvovio.Front.Plugin.Automation
                     return _driver.RunCjm(Body<RunCjmRequest>(req));
                 // --- check push ----------------------------------------------------------
                 case "GET /checks/status":
-                    return _checkPush == null ? CheckPushDisabled() : (object)_checkPush.Status();
+                    return _checkPush == null ? CheckPushDisabled() : _checkPush.Status();
                 case "POST /checks/sweep":
-                    return _checkPush == null ? CheckPushDisabled() : (object)_checkPush.Sweep();
+                    return _checkPush == null ? CheckPushDisabled() : _checkPush.Sweep();
                 case "POST /checks/flush":
-                    return _checkPush == null ? CheckPushDisabled() : (object)_checkPush.Flush();
+                    return _checkPush == null ? CheckPushDisabled() : _checkPush.Flush();
                 // --- reservation mirror --------------------------------------------------
                 case "GET /reservations":
-                    return _mirror == null ? MirrorDisabled() : (object)_mirror.All();
+                    return _mirror == null ? MirrorDisabled() : _mirror.All();
                 case "GET /reservations/status":
                     return MirrorStatus();
                 case "POST /reservations/sync":
-                    return _mirrorSync == null ? MirrorDisabled() : (object)_mirrorSync.SyncNow();
+                    return _mirrorSync == null ? MirrorDisabled() : _mirrorSync.SyncNow();
                 case "POST /reservations/put":
                     return PutReservations(Body<PutReservationsRequest>(req));
                 case "POST /reservations/clear":

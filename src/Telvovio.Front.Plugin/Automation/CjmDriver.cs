@@ -606,7 +606,7 @@ namespace Telvovio.Front.Plugin.Automation
 
             var opened = OpenOrder(new OpenOrderRequest { ReserveId = ((dynamic)reserve).reserveId, ExternalNumber = req.ExternalNumber });
             steps["opened"] = opened;
-            object orderId = ((dynamic)opened).id;
+            string orderId = ((dynamic)opened).id;
 
             var items = req.Items ?? new List<ItemDto>();
             if (items.Count == 0 && !string.IsNullOrWhiteSpace(req.ProductId))
@@ -619,25 +619,25 @@ namespace Telvovio.Front.Plugin.Automation
                 items = new List<ItemDto> { new ItemDto { ProductId = null, Amount = req.Amount } };
             }
 
-            steps["items"] = AddItems(new AddItemsRequest { OrderId = (string)orderId, Items = items });
+            steps["items"] = AddItems(new AddItemsRequest { OrderId = orderId, Items = items });
 
             if (trigger == "explicit")
             {
-                steps["discount"] = ApplyDiscount(new ApplyDiscountRequest { OrderId = (string)orderId, DryRun = req.DryRun });
+                steps["discount"] = ApplyDiscount(new ApplyDiscountRequest { OrderId = orderId, DryRun = req.DryRun });
             }
 
             if (req.Bill == true)
             {
-                steps["bill"] = SafeStep(() => BillOrder(new BillRequest { OrderId = (string)orderId }));
+                steps["bill"] = SafeStep(() => BillOrder(new BillRequest { OrderId = orderId }));
             }
 
             if (req.Pay == true)
             {
-                steps["pay"] = SafeStep(() => PayOrder(new PayRequest { OrderId = (string)orderId, PaymentTypeId = req.PaymentTypeId, PaymentKind = req.PaymentKind }));
+                steps["pay"] = SafeStep(() => PayOrder(new PayRequest { OrderId = orderId, PaymentTypeId = req.PaymentTypeId, PaymentKind = req.PaymentKind }));
             }
             else
             {
-                steps["final"] = OrderState((string)orderId);
+                steps["final"] = OrderState(orderId);
             }
 
             return new { orderId, trigger, steps };

@@ -1,7 +1,8 @@
 using System;
+using System.Globalization;
 using System.Net.Http;
 using System.Text;
-using System.Threading;
+using System.Threading.Tasks;
 using Telvovio.Front.Plugin.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -80,7 +81,7 @@ namespace Telvovio.Front.Plugin.Backend
         {
             try
             {
-                return System.Threading.Tasks.Task.Run(() => ResolveDiscountAsync(request)).GetAwaiter().GetResult();
+                return Task.Run(() => ResolveDiscountAsync(request)).GetAwaiter().GetResult();
             }
             catch (Exception e)
             {
@@ -98,24 +99,24 @@ namespace Telvovio.Front.Plugin.Backend
         {
             try
             {
-                var body = System.Threading.Tasks.Task.Run(() => SyncReservationsAsync(since, limit)).GetAwaiter().GetResult();
+                var body = Task.Run(() => SyncReservationsAsync(since, limit)).GetAwaiter().GetResult();
                 error = body == null ? "backend returned an empty body" : null;
                 return body;
             }
             catch (Exception e)
             {
-                Exception root = e is System.AggregateException ae && ae.InnerException != null ? ae.InnerException : e;
+                Exception root = e is AggregateException ae && ae.InnerException != null ? ae.InnerException : e;
                 _log?.Warn("[mirror] reservation sync failed: " + root.Message);
                 error = root.Message;
                 return null;
             }
         }
 
-        private async System.Threading.Tasks.Task<ReservationSyncResponse> SyncReservationsAsync(long since, int limit)
+        private async Task<ReservationSyncResponse> SyncReservationsAsync(long since, int limit)
         {
             string url = _baseUrl + ReservationSyncPath
-                + "?since=" + since.ToString(System.Globalization.CultureInfo.InvariantCulture)
-                + "&limit=" + limit.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                + "?since=" + since.ToString(CultureInfo.InvariantCulture)
+                + "&limit=" + limit.ToString(CultureInfo.InvariantCulture);
             using (var msg = new HttpRequestMessage(HttpMethod.Get, url))
             {
                 msg.Headers.TryAddWithoutValidation("X-Pos-Token", _posToken);
@@ -139,7 +140,7 @@ namespace Telvovio.Front.Plugin.Backend
         {
             try
             {
-                return System.Threading.Tasks.Task.Run(() => PushCheckAsync(payloadJson)).GetAwaiter().GetResult();
+                return Task.Run(() => PushCheckAsync(payloadJson)).GetAwaiter().GetResult();
             }
             catch (Exception e)
             {
@@ -148,7 +149,7 @@ namespace Telvovio.Front.Plugin.Backend
             }
         }
 
-        private async System.Threading.Tasks.Task<CheckPushOutcome> PushCheckAsync(string payloadJson)
+        private async Task<CheckPushOutcome> PushCheckAsync(string payloadJson)
         {
             using (var msg = new HttpRequestMessage(HttpMethod.Post, _baseUrl + ChecksPath))
             {
@@ -180,7 +181,7 @@ namespace Telvovio.Front.Plugin.Backend
         {
             try
             {
-                return System.Threading.Tasks.Task
+                return Task
                     .Run(() => PushLogsAsync(payloadJson))
                     .GetAwaiter().GetResult();
             }
@@ -198,7 +199,7 @@ namespace Telvovio.Front.Plugin.Backend
         {
             try
             {
-                return System.Threading.Tasks.Task.Run(() => CheckinAsync(request)).GetAwaiter().GetResult();
+                return Task.Run(() => CheckinAsync(request)).GetAwaiter().GetResult();
             }
             catch (Exception)
             {
@@ -206,7 +207,7 @@ namespace Telvovio.Front.Plugin.Backend
             }
         }
 
-        private async System.Threading.Tasks.Task<AgentCheckinResponse> CheckinAsync(AgentCheckinRequest request)
+        private async Task<AgentCheckinResponse> CheckinAsync(AgentCheckinRequest request)
         {
             string json = JsonConvert.SerializeObject(request);
             using (var msg = new HttpRequestMessage(HttpMethod.Post, _baseUrl + AgentCheckinPath))
@@ -233,7 +234,7 @@ namespace Telvovio.Front.Plugin.Backend
         {
             try
             {
-                return System.Threading.Tasks.Task.Run(() => PostCommandResultAsync(commandId, result)).GetAwaiter().GetResult();
+                return Task.Run(() => PostCommandResultAsync(commandId, result)).GetAwaiter().GetResult();
             }
             catch (Exception e)
             {
@@ -242,7 +243,7 @@ namespace Telvovio.Front.Plugin.Backend
             }
         }
 
-        private async System.Threading.Tasks.Task<bool> PostCommandResultAsync(string commandId, AgentCommandResult result)
+        private async Task<bool> PostCommandResultAsync(string commandId, AgentCommandResult result)
         {
             string json = JsonConvert.SerializeObject(result);
             string url = _baseUrl + AgentCommandsPath + Uri.EscapeDataString(commandId) + "/result";
@@ -263,7 +264,7 @@ namespace Telvovio.Front.Plugin.Backend
             }
         }
 
-        private async System.Threading.Tasks.Task<LogShipResponse> PushLogsAsync(string payloadJson)
+        private async Task<LogShipResponse> PushLogsAsync(string payloadJson)
         {
             using (var msg = new HttpRequestMessage(HttpMethod.Post, _baseUrl + LogsPath))
             {
@@ -282,7 +283,7 @@ namespace Telvovio.Front.Plugin.Backend
             }
         }
 
-        private async System.Threading.Tasks.Task<ResolveDiscountResponse> ResolveDiscountAsync(ResolveDiscountRequest request)
+        private async Task<ResolveDiscountResponse> ResolveDiscountAsync(ResolveDiscountRequest request)
         {
             string json = JsonConvert.SerializeObject(request);
             using (var msg = new HttpRequestMessage(HttpMethod.Post, _baseUrl + ResolvePath))

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -199,7 +200,7 @@ namespace Telvovio.Front.Plugin.Checks
                 Payments = order.Payments?
                     .Where(p => p.Type != null)
                     .Select(p => new CheckPaymentLine { Amount = p.Sum, TypeName = p.Type.Name, Kind = p.Type.Kind.ToString() })
-                    .ToList() ?? new System.Collections.Generic.List<CheckPaymentLine>()
+                    .ToList() ?? new List<CheckPaymentLine>()
             };
             return payload;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Telvovio.Front.Plugin.Backend;
 using Telvovio.Front.Plugin.Config;
 using Telvovio.Front.Plugin.Logging;
@@ -33,7 +34,7 @@ namespace Telvovio.Front.Plugin.Reservations
         private readonly IPluginLog _log;
         private readonly object _runGate = new object();
 
-        private System.Threading.Timer _timer;
+        private Timer _timer;
 
         // Guards the status snapshot fields. A status read racing the timer thread
         // must not see lastOkAt from tick N with consecutiveFailures from tick N+1.
@@ -56,7 +57,7 @@ namespace Telvovio.Front.Plugin.Reservations
         public void Start()
         {
             var interval = TimeSpan.FromSeconds(_cfg.MirrorSyncSeconds);
-            _timer = new System.Threading.Timer(
+            _timer = new Timer(
                 _ => SafeSync(),
                 null,
                 FirstRunDelay,
